@@ -42,7 +42,7 @@ namespace Hlidskjalf
                 "Remember the password of servers you join from the character screen. Passwords are stored encrypted for your Windows user in BepInEx/Hlidskjalf, never in this file. The tick box on the screen changes this setting.");
 
             // Patches only the handlers in PasswordPatches, not the whole assembly.
-            new Harmony(PluginGuid).PatchAll(typeof(PasswordPatches));
+            new Harmony(PluginGuid).CreateClassProcessor(typeof(PasswordPatches)).Patch();
 
             // The button, placed below the menu's entries with order -10, opens CharacterScreen
             // with a null argument.
