@@ -26,6 +26,8 @@ namespace Hlidskjalf.Tests
             SetStatic(typeof(PasswordStore), "_saved", null);
             SetStatic(typeof(ServerSeen), "_seen", null);
             SetStatic(typeof(ServerSeen), "_lastWrite", DateTime.MinValue);
+            var page = typeof(CharacterScreen).GetField("_page", BindingFlags.NonPublic | BindingFlags.Static);
+            page.SetValue(null, Enum.ToObject(page.FieldType, 0));
         }
 
         protected static void SetStatic(Type type, string field, object value)
@@ -45,7 +47,6 @@ namespace Hlidskjalf.Tests
             GameHost.LoadPlugins();
             beforeFrames?.Invoke();
             GameHost.Frames(2);
-            if (CharacterScreen.Visible) Click(Right, "Local worlds");
         }
 
         protected static Transform Left => GameHost.Find("HlidskjalfCharacters").transform;
