@@ -1,6 +1,7 @@
 /*
  * Maps each server key to a sealed password, loaded once from passwords.dat on first use and
- * rewritten whole after each change. Save seals a password with DPAPI for the current Windows user
+ * rewritten whole after each change, unless it could not be read whole. Save seals a password
+ * with DPAPI for the current Windows user
  * plus fixed entropy bytes, then stores it as Base64. Get reverses this and drops an entry that no
  * longer opens. Sealing needs Windows: elsewhere Save does nothing and Get returns null, while Has
  * and Forget still work on the loaded map. Each file line holds the key in Base64, a tab, then the
@@ -30,6 +31,11 @@ namespace Hlidskjalf
         /// Null until Load; values are Base64 of sealed bytes, never plain passwords.
         /// </summary>
         private static Dictionary<string, string> _saved;
+
+        /// <summary>
+        /// Set when Load could not read passwords.dat whole; Write then leaves the file as it is.
+        /// </summary>
+        private static bool _unread;
 
         /// <summary>
         /// DPAPI exists only on Windows NT-family systems.
@@ -108,11 +114,22 @@ namespace Hlidskjalf
                         line.Substring(tab + 1);
                 }
             }
-            catch (Exception e) { HlidskjalfPlugin.Log.LogWarning($"Saved passwords could not be read: {e.Message}"); }
+            catch (Exception e)
+            {
+                _unread = true;
+                HlidskjalfPlugin.Log.LogWarning($"Saved passwords could not be read: {e.Message}");
+            }
         }
 
         private static void Write()
         {
+            // A file that was not read whole is not overwritten, so the passwords it holds are
+            // not lost; changes then last for this run only.
+            if (_unread)
+            {
+                HlidskjalfPlugin.Log.LogWarning("Saved passwords were not read, so passwords.dat is left as it is.");
+                return;
+            }
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
             var lines = new List<string>();
             foreach (var kv in _saved)

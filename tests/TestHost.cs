@@ -24,6 +24,7 @@ namespace Hlidskjalf.Tests
             GameHost.Reset(Root);
             FileHelpers.CloudStorageSupportedAndEnabled = false;
             SetStatic(typeof(PasswordStore), "_saved", null);
+            SetStatic(typeof(PasswordStore), "_unread", false);
             SetStatic(typeof(ServerSeen), "_seen", null);
             SetStatic(typeof(ServerSeen), "_lastWrite", DateTime.MinValue);
             var page = typeof(CharacterScreen).GetField("_page", BindingFlags.NonPublic | BindingFlags.Static);
