@@ -3,6 +3,7 @@
  * per server: the key, a tab, then the UTC tick count. Both public calls load the file lazily on
  * first use. Online stamps the server's PasswordStore key with the current UTC time and writes the
  * whole map back at most once every 30 seconds. Flush forces a write of anything still pending.
+ * Neither writes over a file that could not be read whole.
  * Keys come from PasswordStore.KeyOf, so both files name a server the same way.
  */
 using System;
@@ -27,6 +28,10 @@ namespace Hlidskjalf
         /// Starts at DateTime.MinValue, so the first Online call always writes.
         /// </summary>
         private static DateTime _lastWrite;
+        /// <summary>
+        /// Set when Load could not read the file whole; Write then leaves it as it is.
+        /// </summary>
+        private static bool _unread;
 
         internal static void Online(ServerJoinData s)
         {
@@ -66,6 +71,7 @@ namespace Hlidskjalf
             }
             catch (Exception e)
             {
+                _unread = true;
                 HlidskjalfPlugin.Log.LogWarning($"servers-seen.txt could not be read: {e.Message}");
             }
         }
@@ -77,6 +83,8 @@ namespace Hlidskjalf
 
         private static void Write()
         {
+            // A file that was not read whole is not overwritten, so its stamps are not lost.
+            if (_unread) return;
             // Set before the attempt, so after a failed write the next Online-driven retry waits
             // another 30 seconds.
             _lastWrite = DateTime.UtcNow;

@@ -26,6 +26,7 @@ namespace Hlidskjalf.Tests
             SetStatic(typeof(PasswordStore), "_saved", null);
             SetStatic(typeof(PasswordStore), "_unread", false);
             SetStatic(typeof(ServerSeen), "_seen", null);
+            SetStatic(typeof(ServerSeen), "_unread", false);
             SetStatic(typeof(ServerSeen), "_lastWrite", DateTime.MinValue);
             var page = typeof(CharacterScreen).GetField("_page", BindingFlags.NonPublic | BindingFlags.Static);
             page.SetValue(null, Enum.ToObject(page.FieldType, 0));
