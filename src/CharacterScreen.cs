@@ -108,9 +108,9 @@ namespace Hlidskjalf
     /// Widths of the left and right windows and their shared height; the logo width is derived from
     /// the two widths.
     /// </summary>
-    private const float LW = 520f;
-    private const float RW = 540f;
-    private const float H = 820f;
+    private const float LeftWidth = 520f;
+    private const float RightWidth = 540f;
+    private const float WindowHeight = 820f;
     private static readonly Color Orange = new Color(1f, 0.63f, 0.24f);
 
     /// <summary>
@@ -241,7 +241,7 @@ namespace Hlidskjalf
       // Creates every element once; later openings only refill the lists. Positions are offsets
       // from each window's centre, set through Place.
       _window = Runeskald.UI.GameUI.CreateWindow(
-          "HlidskjalfCharacters", new Vector2(LW, H),
+          "HlidskjalfCharacters", new Vector2(LeftWidth, WindowHeight),
           "Choose your character", false);
       Dock(_window, left: true);
       // The ticker sits on the left window, so Unity calls its Update only while that window is
@@ -259,23 +259,23 @@ namespace Hlidskjalf
 
       // Three buttons share 480 px with two 10 px gaps: each is about 153.3 px wide, centred at
       // -163.3, 0 and 163.3.
-      float half = (480f - 20f) / 3f;
-      Button np = Runeskald.UI.GameUI.CreateButton(characterParent, "New character",
+      float third = (480f - 20f) / 3f;
+      Button newCharacter = Runeskald.UI.GameUI.CreateButton(characterParent, "New character",
           () => { Hide(); CharacterPreview.Clear(); GameStart.NewCharacter(); },
-          new Vector2(half, 44f));
-      Place(np.transform as RectTransform, new Vector2(-half - 10f, -370f));
-      Button deletePerson = Runeskald.UI.GameUI.CreateButton(characterParent, "Delete",
-          AskDeleteCharacter, new Vector2(half, 44f));
-      Place(deletePerson.transform as RectTransform, new Vector2(0f, -370f));
-      Button charsaves = Runeskald.UI.GameUI.CreateButton(characterParent,
+          new Vector2(third, 44f));
+      Place(newCharacter.transform as RectTransform, new Vector2(-third - 10f, -370f));
+      Button deleteCharacter = Runeskald.UI.GameUI.CreateButton(characterParent, "Delete",
+          AskDeleteCharacter, new Vector2(third, 44f));
+      Place(deleteCharacter.transform as RectTransform, new Vector2(0f, -370f));
+      Button characterSaves = Runeskald.UI.GameUI.CreateButton(characterParent,
           "Cloud saves",
-          () => ManageSaves(SaveDataType.Character), new Vector2(half, 44f));
-      Place(charsaves.transform as RectTransform, new Vector2(half + 10f, -370f));
-      Runeskald.UI.GameUI.AddTooltip(charsaves.gameObject, "Cloud saves",
+          () => ManageSaves(SaveDataType.Character), new Vector2(third, 44f));
+      Place(characterSaves.transform as RectTransform, new Vector2(third + 10f, -370f));
+      Runeskald.UI.GameUI.AddTooltip(characterSaves.gameObject, "Cloud saves",
           "The game's save manager: move characters between Steam Cloud and this PC, restore backups.");
 
       _rightWindow = Runeskald.UI.GameUI.CreateWindow("HlidskjalfWhereTo",
-          new Vector2(RW, H), null, false);
+          new Vector2(RightWidth, WindowHeight), null, false);
       Dock(_rightWindow, left: false);
 
       _rightTitle = Runeskald.UI.GameUI.CreateText(_rightWindow, "",
@@ -417,7 +417,7 @@ namespace Hlidskjalf
         // sprite's aspect ratio. A canvas not yet laid out reports width 0, so 1920 is assumed.
         float canvasWidth = ((RectTransform)canvas).rect.width > 0
             ? ((RectTransform)canvas).rect.width : 1920f;
-        float width = Mathf.Min(canvasWidth - (LW + 40f) - (RW + 40f) - 60f, 760f);
+        float width = Mathf.Min(canvasWidth - (LeftWidth + 40f) - (RightWidth + 40f) - 60f, 760f);
         float height = width * logo.rect.height / logo.rect.width;
         rt.anchorMin = rt.anchorMax = rt.pivot = new Vector2(0.5f, 1f);
         rt.sizeDelta = new Vector2(width, height);

@@ -58,8 +58,8 @@ namespace Hlidskjalf
         {
             Load();
             // Null both off Windows and when nothing is stored for the server.
-            if (!Available || !_saved.TryGetValue(KeyOf(server), out string sealed_)) return null;
-            try { return Encoding.UTF8.GetString(Unprotect(Convert.FromBase64String(sealed_))); }
+            if (!Available || !_saved.TryGetValue(KeyOf(server), out string sealedValue)) return null;
+            try { return Encoding.UTF8.GetString(Unprotect(Convert.FromBase64String(sealedValue))); }
             catch (Exception e)
             {
                 // An entry that no longer unseals, such as one sealed under another Windows user
