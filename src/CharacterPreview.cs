@@ -64,10 +64,9 @@ namespace Hlidskjalf
             _image.raycastTarget = true;
             // The cast truncates before doubling, and depth is 24 bits; a 200 by 300.7 widget gets
             // a 400 by 600 texture.
-            var tex = new RenderTexture((int)size.x * 2, (int)size.y * 2, 24, RenderTextureFormat.ARGB32);
-            tex.name = "HlidskjalfCharacterView";
-            tex.antiAliasing = 4;
-            _texture = tex;
+            _texture = new RenderTexture((int)size.x * 2, (int)size.y * 2, 24, RenderTextureFormat.ARGB32);
+            _texture.name = "HlidskjalfCharacterView";
+            _texture.antiAliasing = 4;
             _image.texture = _texture;
             return _image;
         }
@@ -121,8 +120,8 @@ namespace Hlidskjalf
             _hooked = true;
             // Show the model while our camera films it, and hide it again from every camera
             // that follows.
-            UnityEngine.Camera.onPreCull += c => { if (c != null && c == _camera) Visible(true); };
-            UnityEngine.Camera.onPostRender += c => { if (c != null && c == _camera) Visible(false); };
+            Camera.onPreCull += c => { if (c != null && c == _camera) Visible(true); };
+            Camera.onPostRender += c => { if (c != null && c == _camera) Visible(false); };
         }
 
         // Hide the character from every camera but ours. Does nothing if there is no preview.
@@ -132,7 +131,7 @@ namespace Hlidskjalf
         /// Holds only the lights this class switched off, so lights that were already disabled stay
         /// disabled when shown again.
         /// </summary>
-        private static readonly System.Collections.Generic.List<Light> _lightsOff = new System.Collections.Generic.List<Light>();
+        private static readonly List<Light> _lightsOff = new List<Light>();
         // Hiding the model switches off its own lights, and showing it brings them back.
         private static void Visible(bool on)
         {

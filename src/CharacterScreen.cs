@@ -248,26 +248,25 @@ namespace Hlidskjalf
       // active.
       _window.gameObject.AddComponent<ScreenTicker>();
 
-      Transform characterParent = _window;
       var stage =
-          CharacterPreview.CreateView(characterParent, new Vector2(480f, 380f));
+          CharacterPreview.CreateView(_window, new Vector2(480f, 380f));
       Place((RectTransform)stage.transform, new Vector2(0f, 160f));
 
-      _left = Runeskald.UI.GameUI.CreateScrollList(characterParent,
+      _left = Runeskald.UI.GameUI.CreateScrollList(_window,
           new Vector2(480f, 260f));
       Place(_left.parent.parent as RectTransform, new Vector2(0f, -170f));
 
       // Three buttons share 480 px with two 10 px gaps: each is about 153.3 px wide, centred at
       // -163.3, 0 and 163.3.
       float third = (480f - 20f) / 3f;
-      Button newCharacter = Runeskald.UI.GameUI.CreateButton(characterParent, "New character",
+      Button newCharacter = Runeskald.UI.GameUI.CreateButton(_window, "New character",
           () => { Hide(); CharacterPreview.Clear(); GameStart.NewCharacter(); },
           new Vector2(third, 44f));
       Place(newCharacter.transform as RectTransform, new Vector2(-third - 10f, -370f));
-      Button deleteCharacter = Runeskald.UI.GameUI.CreateButton(characterParent, "Delete",
+      Button deleteCharacter = Runeskald.UI.GameUI.CreateButton(_window, "Delete",
           AskDeleteCharacter, new Vector2(third, 44f));
       Place(deleteCharacter.transform as RectTransform, new Vector2(0f, -370f));
-      Button characterSaves = Runeskald.UI.GameUI.CreateButton(characterParent,
+      Button characterSaves = Runeskald.UI.GameUI.CreateButton(_window,
           "Cloud saves",
           () => ManageSaves(SaveDataType.Character), new Vector2(third, 44f));
       Place(characterSaves.transform as RectTransform, new Vector2(third + 10f, -370f));
@@ -674,7 +673,7 @@ namespace Hlidskjalf
     /// fit on the line ends in an ellipsis.
     /// </summary>
     private static Button Row(Transform parent, string text,
-        System.Action onClick, float height)
+        Action onClick, float height)
     {
       // Null when the button can't be made; every caller checks for it.
       Button b = Runeskald.UI.GameUI.CreateButton(parent, text, onClick);
@@ -963,13 +962,12 @@ namespace Hlidskjalf
           line += "  -  the game will check this world";
         if (Cloud(w.m_fileSource))
           line += "  -  cloud";
-        World world = w;
         // b is declared before the call so the click lambda captures the variable and sees the
         // button once Row returns.
         Button b = null;
         b = Row(_right, $"<size=20>{Escape(w.m_name)}</size>"
             + $"\n<size=16><color=#E6D8B8>{line}</color></size>",
-            () => PickWorld(world, b), 60f);
+            () => PickWorld(w, b), 60f);
         if (b != null)
         {
           b.gameObject.name = "World:" + w.m_name;
@@ -1171,7 +1169,7 @@ namespace Hlidskjalf
       // ok is declared first so check can capture it; check only runs after the button has been
       // assigned.
       Button ok = null;
-      System.Action check = () =>
+      Action check = () =>
       {
         string n = name.text.Trim();
         // Valid means at least 5 characters after trimming, a non-empty seed and no existing world
@@ -1281,7 +1279,7 @@ namespace Hlidskjalf
     /// A confirm dialog. The yes button closes the dialog before running onYes, so onYes can open
     /// another dialog without it being destroyed.
     /// </summary>
-    private static void Ask(string title, string text, string yes, System.Action onYes)
+    private static void Ask(string title, string text, string yes, Action onYes)
     {
       RectTransform d = Dialog("HlidskjalfConfirm", title, 260f);
       TextMeshProUGUI t = Runeskald.UI.GameUI.CreateText(d, text,
@@ -1374,16 +1372,15 @@ namespace Hlidskjalf
       // A copy is walked, so the loop isn't affected if the row list changes during a request.
       foreach (ServerRow row in _serverRows.ToArray())
       {
-        ServerRow captured = row;
         try
         {
           ServerCards.Request(row.Server, answer =>
           {
             // An answer for a row from an earlier FillRight is dropped, since that row is no
             // longer shown.
-            if (_serverRows.Contains(captured))
+            if (_serverRows.Contains(row))
             {
-              captured.Card = answer;
+              row.Card = answer;
               RefreshServerLabels();
             }
           });
